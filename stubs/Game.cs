@@ -246,8 +246,7 @@ namespace Il2CppScheduleOne.UI.Items
         {
             if (!QuickMoveEnabled || slot.ItemInstance == null) return;
             var moving = slot.ItemInstance.GetCopy(slot.Quantity);
-            var targets = GetQuickMoveSlots(slot);
-            if (targets != null) ItemSlot.TryInsertItemIntoSet(targets, moving);
+            ItemSlot.TryInsertItemIntoSet(GetQuickMoveSlots(slot), moving);
             slot.ChangeQuantity(moving.Quantity - slot.Quantity, false);
         }
     }
